@@ -57,15 +57,18 @@ string Run(string line)
         case "show": return host.Show();
         case "tap": return host.Tap(Rest(1));
         case "hold": return host.Hold(Rest(1));
-        case "key": return host.Key(a[1]) ? "Pressed." : "No such hotkey.";
+        case "key":
+            if (!host.Key(a[1])) return "No such hotkey.";
+            var worn = host.ClientPlayer.InventoryManager.Character[11].Itemstack;
+            return "Pressed. Character slot 11: " + (worn == null ? "empty" : worn.Collectible.Code);
         case "wait": host.Wait(long.Parse(a[1])); return $"Time is {host.Clock} ms.";
         case "attr": host.Attr(a[1], a[2]); return "Set.";
         case "claim": return host.Claim(a[1]) ? "Arms recorded for " + a[1] + "." : "No banner with a design in the left hand.";
         case "info": return host.Info() ?? "Nothing in hand.";
         case "wear":
-            var worn = host.Wear();
-            if (worn == null) return "Nothing wearable in hand.";
-            return string.Join("\n", worn.Select(t => t.code + ": " + Png("wear-" + t.code, t.bitmap)));
+            var pieces = host.Wear();
+            if (pieces == null) return "Nothing wearable in hand.";
+            return string.Join("\n", pieces.Select(t => t.code + ": " + Png("wear-" + t.code, t.bitmap)));
         case "render":
             var (mesh, textures) = host.Render();
             if (mesh == null) return "No mesh for what is in hand.";
