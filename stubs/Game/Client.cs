@@ -89,7 +89,7 @@ public class MultiTextureMeshRef : IDisposable
     public void Dispose() => Disposed = true;
 }
 
-public enum EnumItemRenderTarget { HandFp, HandTp, Gui, Ground }
+public enum EnumItemRenderTarget { HandFp, Gui }
 public class ItemRenderInfo { public MultiTextureMeshRef ModelRef; public bool CullFaces = true; }
 
 public class Tesselator

@@ -51,7 +51,7 @@ public class ItemStack
     public string GetName() => Lang.Get(Collectible.Code.Domain + ":" + (Collectible is Block ? "block-" : "item-") + Collectible.Code.Path);
 }
 
-public enum EnumMergePriority { AutoMerge, DirectMerge }
+public enum EnumMergePriority { AutoMerge }
 
 public class ItemSlot
 {

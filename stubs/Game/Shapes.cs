@@ -55,7 +55,7 @@ public class ShapeElement
     }
 }
 
-public class Animation { public string Code; public Animation Clone() => (Animation)MemberwiseClone(); }
+public class Animation { public Animation Clone() => (Animation)MemberwiseClone(); }
 public class AnimationJoint { }
 
 public class Shape

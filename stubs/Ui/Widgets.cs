@@ -18,7 +18,7 @@ namespace OpenTK.Mathematics
 
 namespace Gui.Core.Layout
 {
-    public enum FlexDirection { Horizontal, Vertical }
+    public enum FlexDirection { Horizontal }
 }
 
 namespace Gui.Widgets.Framework
@@ -83,7 +83,7 @@ namespace Gui.Widgets.Basic
 namespace Gui.Widgets.Input
 {
     using Gui.Widgets.Framework;
-    public enum MouseCursor { Default, LinkSelect }
+    public enum MouseCursor { LinkSelect }
     public class IgnorePointer : Widget { public IgnorePointer(bool ignoring, Widget child) : base(child) { IgnoresPointer = ignoring; } }
     public class GestureDetector : Widget { public GestureDetector(Widget child, Action<object> onTap) : base(child) { Act = () => onTap(null); } }
     public class MouseRegion : Widget { public MouseRegion(Widget child, Action onEnter, Action onExit, Action onHover, MouseCursor cursor) : base(child) { } }
