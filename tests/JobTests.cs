@@ -101,10 +101,10 @@ public class JobTests : Bench
         Table("0 talbemex:tabard", "1 game:linen-normal 2", "2 game:flaxtwine 2", "3 lhheraldry:dye-red");
         host.Use(At);
         host.Tap("short sleeves");
-        host.Tap("red");
+        host.Tap("red #4");
         Assert.Contains("Ready. Cost: 1 linen, 1 flax twine, 1 red dye", host.Show());
         Assert.StartsWith("Done", host.Hold("Apply"));
-        Assert.Equal(("short", "red"), (OnTable(true)["sleeves"], OnTable(true).Colors["field"]));
+        Assert.Equal(("short", "red", "#6b2020"), (OnTable(true)["sleeves"], OnTable(true).Colors["sleeves"], OnTable(true).Colors["field"]));
         Assert.Equal((1, 1, 0), (ClientInv[1].StackSize, ClientInv[2].StackSize, ClientInv[3].StackSize));
         host.Tap("hanging sleeves");
         Assert.Contains("Not enough material: linen, flax twine", host.Show());

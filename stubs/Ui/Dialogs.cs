@@ -1,10 +1,11 @@
 // Stand-in for the maker's UI core (LHCore.Ui): the block dialog base, layout helpers, palette,
 // looks, sounds (silent) and notices. The dialog reads as text for the host and lets it tap or
-// hold the control whose label or tip begins with given text.
+// hold the control (or the Nth of them) whose label or tip begins with given text.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using GameHost;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;
@@ -94,11 +95,15 @@ public abstract class LhBlockDialog : IHostDialog
             foreach (var c in Controls(k, ignored, around)) yield return c;
     }
 
+    // "TEXT #N" picks the Nth control that begins with TEXT, in the order Show lists them.
     public string Press(string text, bool hold)
     {
+        var nth = Regex.Match(text, @"^(.*) #([1-9]\d{0,8})$");
+        string find = nth.Success ? nth.Groups[1].Value : text;
+        int skip = nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0;
         foreach (var (ctl, names) in Controls(body, false, new List<string>()))
         {
-            if (!names.Any(n => n != null && n.StartsWith(text, StringComparison.OrdinalIgnoreCase))) continue;
+            if (!names.Any(n => n != null && n.StartsWith(find, StringComparison.OrdinalIgnoreCase)) || skip-- > 0) continue;
             if (!ctl.Enabled) return "Disabled: " + ctl.Text;
             if (ctl.Hold && !hold) return "Hold it to apply.";
             ctl.Act();
