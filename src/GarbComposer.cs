@@ -80,11 +80,10 @@ public static class GarbComposer
         int width = map.w, height = map.h;
         var result = new int[width * height];
         // A grain of another size can't be indexed by rect coordinates, so it is returned copied
-        // as is, truncated or zero-padded to the map size.
+        // as is, at its own size.
         if (gw != width || gh != height)
         {
-            Array.Copy(grain, result, Math.Min(grain.Length, result.Length));
-            return result;
+            return (int[])grain.Clone();
         }
 
         var cache = new Dictionary<string, int[]>();

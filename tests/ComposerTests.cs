@@ -96,7 +96,7 @@ public class ComposerTests : Bench
         Assert.Equal("930000", Tx(Compose("c.field=#a00000 hem=fringe"), FrontR, 4, 36));
         Assert.Equal("a04040", Tx(Compose("c.field=#a00000", "belt-leather"), 1, 3, 1, "belt-leather"));
         Assert.Equal("c8ff50", Tx(Compose("c.field=#a0e040", red: 200), FrontR, 5, 20));
-        Assert.Equal(new[] { 7, 8, 9, 0 }, GarbComposer.Compose(Maps, "body-knee", D(""), new[] { 7, 8, 9 }, 3, 1)[..4]);
+        Assert.Equal(new[] { 7, 8, 9 }, GarbComposer.Compose(Maps, "body-knee", D(""), new[] { 7, 8, 9 }, 3, 1));
     }
 
     [Fact]
