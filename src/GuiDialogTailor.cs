@@ -81,8 +81,8 @@ public class GuiDialogTailor : LhBlockDialog
         previewInv = new DummyInventory(capi, 1);
         previewCtl = new SlotController(capi);
 
-        front = MakeView(2102);
-        back = MakeView(2103);
+        front = MakeView(BETailorTable.PacketFront);
+        back = MakeView(BETailorTable.PacketBack);
         poke.AddListener(() => pokes++);
         front.Poke.AddListener(() => pokes++);
         back.Poke.AddListener(() => pokes++);
@@ -92,16 +92,16 @@ public class GuiDialogTailor : LhBlockDialog
 
     /// <summary>
     /// View index 0 maps to the garment slot and indices 1–6 map to inventory slots 3–8; for
-    /// example, i = 4 gives slot 6. Applying does nothing without a garment. Packet 2102 carries a
+    /// example, i = 4 gives slot 6. Applying does nothing without a garment. PacketFront carries a
     /// field packet and any other id sends a back packet in "design" mode.
     /// </summary>
     LHHeraldry.HeraldryView MakeView(int packet) => new()
     {
-        PaletteSlots = 6,
+        PaletteSlots = BETailorTable.PaletteSize,
         FigureTiles = true,
         SlotWidget = i => W.Slot(Inventory[i == 0 ? 0 : 2 + i], slots),
         Compose = (d, size) => LHHeraldry.LHBannersSystem.Composer?.Compose(d, size),
-        OnApply = d => { if (Inventory[0].Empty) return; capi.Network.SendBlockEntityPacket(BlockEntityPos, packet, packet == 2102 ? BETailorTable.FieldPacket(d) : BETailorTable.BackPacket("design", d)); },
+        OnApply = d => { if (Inventory[0].Empty) return; capi.Network.SendBlockEntityPacket(BlockEntityPos, packet, packet == BETailorTable.PacketFront ? BETailorTable.FieldPacket(d) : BETailorTable.BackPacket("design", d)); },
         FromHand = FromHand,
         LoadSaved = () => SavedDesigns.Load(capi).List,
         StoreSaved = l => { var s = SavedDesigns.Load(capi); s.List = l; s.Store(capi); },
@@ -226,7 +226,7 @@ public class GuiDialogTailor : LhBlockDialog
     void SendBack(string mode)
     {
         Sfx.Toggle();
-        capi.Network.SendBlockEntityPacket(BlockEntityPos, 2103, BETailorTable.BackPacket(mode, null));
+        capi.Network.SendBlockEntityPacket(BlockEntityPos, BETailorTable.PacketBack, BETailorTable.BackPacket(mode, null));
     }
 
     Widget CutTab()
@@ -236,7 +236,7 @@ public class GuiDialogTailor : LhBlockDialog
         var cur = Current;
         // The plan compares current with target against the stock in slots 1–2 and the dye
         // palette; Ok gates the apply button, and Changes gates undo and picks the footer colour.
-        var plan = Tailoring.Make(cur, target, Tailoring.MatStock(Inventory, 1, 2), Dyeing.Palette(Inventory), false);
+        var plan = Tailoring.Make(cur, target, Tailoring.MatStock(Inventory, BETailorTable.MatFrom, BETailorTable.MatTo), Dyeing.Palette(Inventory), false);
 
         Widget preview;
         if (have)
@@ -319,7 +319,7 @@ public class GuiDialogTailor : LhBlockDialog
 
         var patch = new List<Widget>();
         // The six palette slots are inventory slots 3–8, the same ones the heraldry views expose.
-        for (var i = 0; i < 6; i++) patch.Add(W.Slot(Inventory[3 + i], slots));
+        for (var i = 0; i < BETailorTable.PaletteSize; i++) patch.Add(W.Slot(Inventory[BETailorTable.PaletteFrom + i], slots));
         right.Add(W.Gap(4));
         right.Add(Head(Lang.Get("talbemex:tailor-palette"), RightW));
         right.Add(new SizedBox(width: RightW, child: new Wrap(FlexDirection.Horizontal, 4, 4, children: patch)));
@@ -329,7 +329,7 @@ public class GuiDialogTailor : LhBlockDialog
         {
             // Checks the garment slot again at send time, because it may have emptied after the
             // button was built.
-            if (!Inventory[0].Empty) capi.Network.SendBlockEntityPacket(BlockEntityPos, 2101, BETailorTable.CutPacket(target));
+            if (!Inventory[0].Empty) capi.Network.SendBlockEntityPacket(BlockEntityPos, BETailorTable.PacketCut, BETailorTable.CutPacket(target));
         }, plan.Ok, ok, Lang.Get("lhcore:ui-hold-hint"), 200, 900);
 
         Widget bar = W.Row(8,
