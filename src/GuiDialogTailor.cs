@@ -267,7 +267,6 @@ public class GuiDialogTailor : LhBlockDialog
             var pw = (float)System.Math.Floor((MidW - 4 * 3) / 4);
             foreach (var v in words)
             {
-                var val = v;
                 var on = target[part] == v;
                 var now = cur[part] == v;
                 var cost = Tailoring.PartCost(part, v);
@@ -279,7 +278,7 @@ public class GuiDialogTailor : LhBlockDialog
                     Sfx.Toggle();
                     // Only the target changes here; nothing is sent until the hold button
                     // completes.
-                    target.Cut[part] = val;
+                    target.Cut[part] = v;
                     poke.Fire();
                 }, pw, tip));
             }
@@ -288,10 +287,9 @@ public class GuiDialogTailor : LhBlockDialog
 
         var right = new List<Widget>();
         var stock = Dyeing.Stock(Dyeing.Palette(Inventory));
-        foreach (var partColor in GarbDesign.ColorKeys)
+        foreach (var part in GarbDesign.ColorKeys)
         {
-            if (partColor == "field" && cur.Front != null) continue; // the emblem's colours show on the Front sheet
-            var part = partColor;
+            if (part == "field" && cur.Front != null) continue; // the emblem's colours show on the Front sheet
             right.Add(Head(Lang.Get("talbemex:tailor-color-" + part), RightW));
             // Choices are "plain", then the worn colour, then each stocked dye, without repeats:
             // worn "red" with stock {red, blue} gives [plain, red, blue].
@@ -301,7 +299,6 @@ public class GuiDialogTailor : LhBlockDialog
             var row = new List<Widget>();
             foreach (var c in colors)
             {
-                var col = c;
                 target.Colors.TryGetValue(part, out var ds);
                 // A part with no entry in the target counts as "plain".
                 var got = (ds ?? "plain") == c;
@@ -310,7 +307,7 @@ public class GuiDialogTailor : LhBlockDialog
                 {
                     Sfx.Toggle();
                     // Choosing plain removes the part's entry instead of storing "plain".
-                    if (col == "plain") target.Colors.Remove(part); else target.Colors[part] = col;
+                    if (c == "plain") target.Colors.Remove(part); else target.Colors[part] = c;
                     poke.Fire();
                 }, tipText));
             }
@@ -324,20 +321,20 @@ public class GuiDialogTailor : LhBlockDialog
         right.Add(Head(Lang.Get("talbemex:tailor-palette"), RightW));
         right.Add(new SizedBox(width: RightW, child: new Wrap(FlexDirection.Horizontal, 4, 4, children: patch)));
 
-        var ok = Tailoring.StatusText(plan, have);
+        var status = Tailoring.StatusText(plan, have);
         Widget hold = new HoldPlate(Lang.Get("talbemex:tailor-apply"), () =>
         {
             // Checks the garment slot again at send time, because it may have emptied after the
             // button was built.
             if (!Inventory[0].Empty) capi.Network.SendBlockEntityPacket(BlockEntityPos, BETailorTable.PacketCut, BETailorTable.CutPacket(target));
-        }, plan.Ok, ok, Lang.Get("lhcore:ui-hold-hint"), 200, 900);
+        }, plan.Ok, status, Lang.Get("lhcore:ui-hold-hint"), 200, 900);
 
         Widget bar = W.Row(8,
             new Plate(Lang.Get("talbemex:tailor-undo"), () => { target = GarbDesign.FromTree(cur.ToTree()); Sfx.Page(); poke.Fire(); }, plan.Changes, null, null, 110, 34, 15));
 
         Widget footer = W.Col(8,
             W.Rule(TotalW),
-            new SizedBox(width: TotalW, child: W.Txt(ok, T.Body(15f, plan.Ok ? Pal.ParchmentDim : have && !plan.Changes ? Pal.Muted : Pal.Danger))),
+            new SizedBox(width: TotalW, child: W.Txt(status, T.Body(15f, plan.Ok ? Pal.ParchmentDim : have && !plan.Changes ? Pal.Muted : Pal.Danger))),
             new SizedBox(width: TotalW, child: new GLayout.Row(0, children: [bar, new Expanded(new SizedBox()), hold])));
 
         return W.Col(10,
