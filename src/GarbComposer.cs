@@ -57,7 +57,7 @@ public static class GarbComposer
     }
 
     // Stable per-texel noise in [-1, 1).
-    static float Hp(int x, int y, int s)
+    static float Noise(int x, int y, int s)
     {
         // Hashes the text "x:y:s" by xor-then-multiply per character, with 32-bit wraparound, so
         // the same texel and salt always give the same value.
@@ -285,7 +285,7 @@ public static class GarbComposer
                             {
                                 // In the bottom 0.5, odd columns and texels whose noise is over
                                 // 0.55 are cut. The strands that stay are darkened to 92%.
-                                if (i % 2 == 1 || Hp(r.x + i, r.y, 7) > 0.55f) cut = true;
+                                if (i % 2 == 1 || Noise(r.x + i, r.y, 7) > 0.55f) cut = true;
                                 else col = new[] { (int)(col[0] * 0.92f), (int)(col[1] * 0.92f), (int)(col[2] * 0.92f) };
                             }
                         }
@@ -366,21 +366,21 @@ public class GarbDesign
     public static TreeAttribute DefaultOf(CollectibleObject c)
     {
         if (c == null) return null;
-        if (defaults.TryGetValue(c, out var plan))
-            return plan.HasAttribute("none") ? null : plan;
+        if (defaults.TryGetValue(c, out var preset))
+            return preset.HasAttribute("none") ? null : preset;
         var j = c.Attributes?["garbDefault"];
         if (j?.Exists == true && j.Token is Newtonsoft.Json.Linq.JObject jo)
-            plan = GarbSystem.FromPreset(jo, null).ToTree();
-        else { plan = new TreeAttribute(); plan.SetBool("none", true); }
-        defaults.AddOrUpdate(c, plan);
-        return plan.HasAttribute("none") ? null : plan;
+            preset = GarbSystem.FromPreset(jo, null).ToTree();
+        else { preset = new TreeAttribute(); preset.SetBool("none", true); }
+        defaults.AddOrUpdate(c, preset);
+        return preset.HasAttribute("none") ? null : preset;
     }
 
     public static GarbDesign FromStack(ItemStack stack)
     {
         // The stack's own design tree wins over the collectible's preset. With neither, the design
         // is empty and every option is its first.
-        if (stack?.Attributes?["lhgarb"] is ITreeAttribute t) return FromTree(t);
+        if (stack?.Attributes?[AttrKey] is ITreeAttribute t) return FromTree(t);
         var def = DefaultOf(stack?.Collectible);
         return def == null ? new GarbDesign() : FromTree(def);
     }
@@ -493,7 +493,7 @@ public class GarbDesign
     {
         get
         {
-            // The same xor-then-multiply hash as Hp, applied to Key and written as 8 hex digits.
+            // The same xor-then-multiply hash as Noise, applied to Key and written as 8 hex digits.
             uint hash = 2166136261u;
             foreach (char ch in Key)
             {
