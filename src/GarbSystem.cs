@@ -103,7 +103,7 @@ namespace TalbeMex.Garb
         {
             // Only the active hotbar slot is edited; the off hand is read only as a banner source.
             ItemSlot slot = args.Caller.Player?.InventoryManager?.ActiveHotbarSlot;
-            if ((slot?.Itemstack?.Collectible as ItemTailoredGarb) == null)
+            if (slot?.Itemstack?.Collectible is not ItemTailoredGarb)
                 return TextCommandResult.Error("Возьмите собираемый табард в руку.");
             // With nothing typed, args[0] can be null and becomes an empty spec.
             string spec = (args[0] as string ?? "").Trim();
@@ -303,8 +303,8 @@ namespace TalbeMex.Garb
         {
             if (t == null) return null;
             foreach (KeyValuePair<string, IAttribute> kv in t)
-                if (kv.Value is StringAttribute) { string m = SizeOfShapeCode(((StringAttribute)kv.Value).value); if (m != null) return m; }
-                else if (depth > 0 && kv.Value is ITreeAttribute) { string m = SizeInTree((ITreeAttribute)kv.Value, depth - 1); if (m != null) return m; }
+                if (kv.Value is StringAttribute sa) { string m = SizeOfShapeCode(sa.value); if (m != null) return m; }
+                else if (depth > 0 && kv.Value is ITreeAttribute sub) { string m = SizeInTree(sub, depth - 1); if (m != null) return m; }
             return null;
         }
 
@@ -572,7 +572,6 @@ namespace TalbeMex.Garb
                     TextureWidth = ps.TextureWidth, TextureHeight = ps.TextureHeight,
                     Textures = null,
                 };
-                List<string> _;
                 // No femaleSize is passed, so item meshes always use the general piece shapes.
                 Shape garb = Assemble(d, piece => ComposedLoc(piece, d), out _);
                 // Merges the tabard elements into the cloned wearer shape; the empty callback
