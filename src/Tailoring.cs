@@ -204,10 +204,10 @@ namespace TalbeMex.Garb {
             if (!hasGarment) return Lang.Get("talbemex:tailor-status-nogarment");
             if (p.MissingMat.Count > 0)
                 return Lang.Get("talbemex:tailor-status-needmat",
-                    string.Join(", ", System.Linq.Enumerable.Select(p.MissingMat, (Func<string, string>)MatName)));
+                    string.Join(", ", System.Linq.Enumerable.Select(p.MissingMat, MatName)));
             if (p.MissingDye.Count > 0)
                 return Lang.Get("talbemex:tailor-status-needdye",
-                    string.Join(", ", System.Linq.Enumerable.Select(p.MissingDye, (Func<string, string>)BannerDesign.ColorName)));
+                    string.Join(", ", System.Linq.Enumerable.Select(p.MissingDye, BannerDesign.ColorName)));
             if (!p.Changes) return Lang.Get("talbemex:tailor-status-nochange");
             // A change can be free, for example removing a colour or shortening the hem.
             return p.Mat.Count == 0 && p.Dye.Count == 0
