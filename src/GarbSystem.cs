@@ -138,15 +138,15 @@ namespace TalbeMex.Garb
                 // fall through to d.Set.
                 if (ieq0 > 0 && part.Substring(ieq0 + 1) == "offhand" && (part.StartsWith("front=") || part.StartsWith("back=")))
                 {
-                    ItemStack s0 = args.Caller.Player.Entity?.LeftHandItemSlot?.Itemstack;
+                    ItemStack offhand = args.Caller.Player.Entity?.LeftHandItemSlot?.Itemstack;
                     // A missing or blank banner is reported, but the other words on the line still
                     // apply.
-                    if (!BannerDesign.HasDesign(s0)) { bad.Add(part + " (в левой руке нет знамени с рисунком)"); continue; }
-                    BannerDesign bd0 = BannerDesign.FromStack(s0);
+                    if (!BannerDesign.HasDesign(offhand)) { bad.Add(part + " (в левой руке нет знамени с рисунком)"); continue; }
+                    BannerDesign banner = BannerDesign.FromStack(offhand);
                     // Setting the back also sets BackOwn, which makes Back override the "same as
                     // front" default.
-                    if (part.StartsWith("front=")) d.Front = bd0;
-                    else { d.BackOwn = true; d.Back = bd0; }
+                    if (part.StartsWith("front=")) d.Front = banner;
+                    else { d.BackOwn = true; d.Back = banner; }
                     continue;
                 }
                 int ieq = part.IndexOf('=');
