@@ -78,13 +78,13 @@ public static class GarbComposer
         var map = maps.pieces[piece];
         var fd = maps.field;
         int width = map.w, height = map.h;
-        var result = new int[width * height];
         // A grain of another size can't be indexed by rect coordinates, so it is returned copied
         // as is, at its own size.
         if (gw != width || gh != height)
         {
             return (int[])grain.Clone();
         }
+        var result = new int[width * height];
 
         var cache = new Dictionary<string, int[]>();
         // Lengths missing from the field's LEN table use -8.7 as the hem's bottom y.
